@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SyveZo
+{
+    public partial class App : Application
+    {
+    }
+}
