@@ -977,8 +977,10 @@ namespace SyveZo
                             response.EnsureSuccessStatusCode();
                             
                             using Stream stream = await response.Content.ReadAsStreamAsync();
-                            using FileStream fs = File.Create(tempPath);
-                            await stream.CopyToAsync(fs);
+                            using (FileStream fs = File.Create(tempPath))
+                            {
+                                await stream.CopyToAsync(fs);
+                            }
                             
                             // File scaricato per intero: eliminiamo la vecchia versione locale e rinominiamo
                             if (File.Exists(localPath))
