@@ -79,6 +79,7 @@ namespace QueueServer
             string path = Uri.UnescapeDataString(ctx.Request.Url!.AbsolutePath);
             string piva = ctx.Request.QueryString["piva"] ?? "";
             bool get = ctx.Request.HttpMethod == "GET";
+            string assets = "/assets/" + _azienda.Piva + "/";
 
             if (ctx.Request.HttpMethod == "POST" && path.EndsWith("/public/api/app_sportello.php"))
             {
@@ -94,9 +95,9 @@ namespace QueueServer
             {
                 Scrivi(ctx, "text/html; charset=utf-8", PaginaDisplay());
             }
-            else if (get && path.Contains("/assets/" + _azienda.Piva + "/"))
+            else if (get && path.Contains(assets))
             {
-                string fileName = path.Substring(path.IndexOf("/assets/" + _azienda.Piva + "/") + _azienda.Piva.Length + 9);
+                string fileName = path.Substring(path.IndexOf(assets) + assets.Length);
                 string file = Path.Combine(_mediaDir, _azienda.Piva, fileName);
                 if (fileName != Path.GetFileName(fileName) || !File.Exists(file))
                 {
