@@ -24,6 +24,7 @@ namespace SyveZo
         private SportelloSession? _currentSession;
         private readonly DispatcherTimer _pollingTimer;
         private bool _isActionInProgress = false;
+        private int _azioniAvviate = 0;
         private bool _isFullScreen = false;
         private WindowState _prevWindowState = WindowState.Normal;
         private WindowStyle _prevWindowStyle = WindowStyle.SingleBorderWindow;
@@ -638,14 +639,17 @@ namespace SyveZo
 
         private async void PollingTimer_Tick(object? sender, EventArgs e)
         {
-            // Ticks are skipped while a plus, minus or reset is running. A status reply could
-            // otherwise overwrite the counters that the action returns.
+            // Ticks are skipped while a plus, minus or reset is running, and a reply is dropped
+            // when an action started or the counter changed while it was awaited. A status reply
+            // could otherwise overwrite the counters that the action returns.
             if (_currentSession == null || _isActionInProgress) return;
+            SportelloSession session = _currentSession;
+            int azioniAvviate = _azioniAvviate;
 
             ApiResult<(int numeroAttuale, int ultimoRichiesto, string sigla, string stato, bool isManuale)> result =
                 await _apiClient.ExecuteActionAsync("status", _currentSession.Piva, _currentSession.SportelloId);
 
-            if (result.Success)
+            if (result.Success && session == _currentSession && azioniAvviate == _azioniAvviate)
             {
                 _currentSession.NumeroAttuale = result.Data.numeroAttuale;
                 _currentSession.UltimoRichiesto = result.Data.ultimoRichiesto;
@@ -665,6 +669,8 @@ namespace SyveZo
             if (_currentSession == null || _isActionInProgress) return;
 
             _isActionInProgress = true;
+            _azioniAvviate++;
+            SportelloSession session = _currentSession;
             BtnPlus.IsEnabled = false;
             BtnMinus.IsEnabled = false;
             BtnReset.IsEnabled = false;
@@ -679,7 +685,8 @@ namespace SyveZo
             BtnReset.IsEnabled = true;
             _isActionInProgress = false;
 
-            if (result.Success)
+            // A counter left while the call was awaited gets no update.
+            if (result.Success && session == _currentSession)
             {
                 _currentSession.NumeroAttuale = result.Data.numeroAttuale;
                 _currentSession.UltimoRichiesto = result.Data.ultimoRichiesto;
@@ -690,7 +697,7 @@ namespace SyveZo
                 AggiornaDatiBanconeGrafico();
                 TxtStatusFooter.Text = $"Chiamata effettuata alle {DateTime.Now:HH:mm:ss}";
             }
-            else
+            else if (!result.Success)
             {
                 MessageBox.Show(result.Message, "Errore", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
