@@ -63,10 +63,10 @@ namespace SyveZo.Models
         {
             try
             {
-                string patharr = GetSettingsFilePath();
-                if (File.Exists(patharr))
+                string path = GetSettingsFilePath();
+                if (File.Exists(path))
                 {
-                    var json = File.ReadAllText(patharr);
+                    var json = File.ReadAllText(path);
                     var settings = JsonSerializer.Deserialize<AppSettings>(json);
                     if (settings != null)
                         return settings;
@@ -80,15 +80,15 @@ namespace SyveZo.Models
         {
             try
             {
-                string pathsalva = GetSettingsFilePath();
+                string path = GetSettingsFilePath();
                 // Assicurati che la directory esista (nel caso di LocalApplicationData)
-                string dir = Path.GetDirectoryName(pathsalva);
+                string dir = Path.GetDirectoryName(path);
                 if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                     Directory.CreateDirectory(dir);
 
                 var options = new JsonSerializerOptions { WriteIndented = true };
                 var json = JsonSerializer.Serialize(this, options);
-                File.WriteAllText(pathsalva, json);
+                File.WriteAllText(path, json);
             }
             catch { }
         }
