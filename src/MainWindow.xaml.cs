@@ -56,7 +56,7 @@ namespace SyveZo
             {
                 AggiornaHeaderAzienda(_settings.RagioneSociale, _settings.Piva);
                 
-                if (_settings.ModoUtilizzo == "Display")
+                if (_settings.ModoUtilizzo == AppSettings.ModeDisplay)
                 {
                     await MostraVistaDisplayAsync();
                 }
@@ -80,7 +80,7 @@ namespace SyveZo
             ChkRememberPassword.IsChecked = _settings.RememberPassword;
             TxtApiUrlInput.Text = _settings.ApiUrl;
 
-            if (_settings.ModoUtilizzo == "Display")
+            if (_settings.ModoUtilizzo == AppSettings.ModeDisplay)
             {
                 CmbModoUtilizzo.SelectedIndex = 1; // Display Digital Signage
             }
@@ -405,9 +405,9 @@ namespace SyveZo
             _settings.Password = ChkRememberPassword.IsChecked == true ? psw : "";
             _settings.RememberPassword = ChkRememberPassword.IsChecked == true;
             _settings.ApiUrl = apiUrl;
-            // Only the literal "Display" selects the kiosk mode. Any other stored value opens the
+            // Only ModeDisplay selects the kiosk mode. Any other stored value opens the
             // counter view.
-            _settings.ModoUtilizzo = CmbModoUtilizzo.SelectedIndex == 1 ? "Display" : "Sportello / Operatore";
+            _settings.ModoUtilizzo = CmbModoUtilizzo.SelectedIndex == 1 ? AppSettings.ModeDisplay : AppSettings.ModeSportello;
 
             _settings.Save();
             _apiClient.ApiUrl = apiUrl;
@@ -415,7 +415,7 @@ namespace SyveZo
 
             BtnSalvaImpostazioni.IsEnabled = true;
             
-            if (_settings.ModoUtilizzo == "Display")
+            if (_settings.ModoUtilizzo == AppSettings.ModeDisplay)
             {
                 await MostraVistaDisplayAsync();
             }

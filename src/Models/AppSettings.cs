@@ -10,10 +10,7 @@ namespace SyveZo.Models
         public string Password { get; set; } = string.Empty;
         public bool RememberPassword { get; set; } = true;
         public string ApiUrl { get; set; } = "https://queue-service.example/elimina_code/public/api/app_sportello.php";
-        /// <summary>
-        /// The default equals ModeSportello below.
-        /// </summary>
-        public string ModoUtilizzo { get; set; } = "Sportello / Operatore";
+        public string ModoUtilizzo { get; set; } = ModeSportello;
         public string UltimoSportello { get; set; } = string.Empty;
         public string RagioneSociale { get; set; } = string.Empty;
 
